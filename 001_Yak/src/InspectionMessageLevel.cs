@@ -1,0 +1,9 @@
+namespace Yak
+{
+    public enum InspectionMessageLevel
+    {
+        Information,
+        Warning,
+        Error
+    }
+}

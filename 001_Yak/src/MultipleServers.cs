@@ -1,0 +1,82 @@
+/*
+ * Failover helpers that send the same request to each Connection in turn and return the first
+ * usable answer. Errors are collected along the way. An AggregateException is thrown only after
+ * every connection has been tried, and it has no inner exceptions if all of them merely returned
+ * null.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace Yak
+{
+  internal static class MultipleServers
+  {
+    internal static async Task<T> Get<T>(Connection[] connections, Uri endpoint)
+    {
+      // obj keeps its value across iterations. A null result moves on to the next connection just
+      // as an exception does.
+      T obj = default (T);
+      List<Exception> ex_list = new List<Exception>();
+      foreach (Connection connection in connections)
+      {
+        try
+        {
+          obj = await connection.Get<T>(endpoint);
+        }
+        catch (Exception ex)
+        {
+          ex_list.Add(ex);
+        }
+        if ((object) obj != null)
+          return obj;
+      }
+      throw new AggregateException((IEnumerable<Exception>) ex_list);
+    }
+
+    internal static async Task<string> GetAsset(Connection[] connections, Uri endpoint)
+    {
+      string result = (string) null;
+      List<Exception> ex_list = new List<Exception>();
+      foreach (Connection connection in connections)
+      {
+        try
+        {
+          result = await connection.GetAsset(endpoint);
+        }
+        catch (Exception ex)
+        {
+          ex_list.Add(ex);
+        }
+        if (result != null)
+          return result;
+      }
+      throw new AggregateException((IEnumerable<Exception>) ex_list);
+    }
+
+    internal static async Task<Stream> GetAsStream(Connection[] connections, Uri endpoint)
+    {
+      Stream result = (Stream) null;
+      List<Exception> ex_list = new List<Exception>();
+      foreach (Connection connection in connections)
+      {
+        // Success here is judged by whether this attempt added an exception, not by null. Example:
+        // the first connection throws (the count goes 0 to 1), and the second returns null without
+        // throwing (the count stays 1), so null is returned.
+        int failures = ex_list.Count;
+        try
+        {
+          result = await connection.GetAsStream(endpoint);
+        }
+        catch (Exception ex)
+        {
+          ex_list.Add(ex);
+        }
+        if (ex_list.Count == failures)
+          return result;
+      }
+      throw new AggregateException((IEnumerable<Exception>) ex_list);
+    }
+  }
+}

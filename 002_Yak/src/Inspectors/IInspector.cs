@@ -1,0 +1,8 @@
+namespace Yak.Inspectors
+{
+	public interface IInspector
+	{
+		Manifest Inspect();
+		string Filename { get;}
+	}
+}

@@ -1,0 +1,7 @@
+namespace Yak
+{
+	public static class Strings
+	{
+		public const string ManifestFilename = "manifest.yml";
+	}
+}
