@@ -88,7 +88,7 @@ namespace Yak
       // returned. If every source answers with nothing and at least one didn't throw, an empty
       // array comes back.
       if (Enumerable.Any<Version>((IEnumerable<Version>) items) || ex_list.Count < this.Sources.Length)
-        return ((IEnumerable<Version>) Enumerable.OrderByDescending<Version, Yak.Helpers.VersionNumber>((IEnumerable<Version>) items, (Func<Version, Yak.Helpers.VersionNumber>) (v => v.NumberAsVersionNumber))).ToArray<Version>();
+        return ((IEnumerable<Version>) Enumerable.OrderByDescending<Version, Yak.VersionNumber>((IEnumerable<Version>) items, (Func<Version, Yak.VersionNumber>) (v => v.NumberAsVersionNumber))).ToArray<Version>();
       if (ex_list.Count == 1)
         throw ex_list[0];
       throw new AggregateException((IEnumerable<Exception>) ex_list);

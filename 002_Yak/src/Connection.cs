@@ -182,37 +182,6 @@ namespace Yak
 		}
 	}
 
-	[Serializable]
-	public class ApiException : Exception
-	{
-		public ApiException(string message) : base(message)
-		{
-		}
-
-		public ApiException(string message, int status_code) : base(message)
-		{
-			this.StatusCode = status_code;
-		}
-
-		public ApiException(string message, Exception innerException) : base(message, innerException)
-		{
-		}
-
-		public int StatusCode { get; private set; }
-
-		public override string Message
-		{
-			get
-			{
-				if (this.StatusCode > 0)
-				{
-					return string.Format("{0}: {1}", this.StatusCode, base.Message);
-				}
-				return base.Message;
-			}
-		}
-	}
-
 	public class Credentials
 	{
 		public Credentials(string token)

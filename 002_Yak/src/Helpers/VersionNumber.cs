@@ -1,5 +1,5 @@
 using System;
-using SemVer;
+using SemanticVersioning;
 using System.Text.RegularExpressions;
 
 namespace Yak.Helpers
@@ -12,7 +12,7 @@ namespace Yak.Helpers
 		{
 			try
 			{
-				var v3 = new SemVer.Version(version_string);
+				var v3 = new SemanticVersioning.Version(version_string);
 			}
 			catch (ArgumentException)
 			{

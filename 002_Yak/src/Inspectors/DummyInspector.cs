@@ -2,7 +2,7 @@ namespace Yak.Inspectors
 {
 	public class DummyInspector : IInspector
 	{
-		public Manifest Inspect()
+		public InspectionInfo Inspect()
 		{
 			return null;
 		}
