@@ -34,6 +34,11 @@ namespace Yak
     {
     }
 
+    /// <summary>
+    /// The Rhino major version that the last inspected assembly referenced.
+    /// </summary>
+    public static int? PreferredRhinoMajor { get; set; }
+
     public static string DefaultPackageFolder
     {
 

@@ -122,8 +122,8 @@ namespace Yak
             }
         }
 
-        public Version RhinoCommonVersion { get; private set; }
-        public Version GrasshopperVersion { get; private set; }
+        public System.Version RhinoCommonVersion { get; private set; }
+        public System.Version GrasshopperVersion { get; private set; }
 
         bool LoadGhAssemblyInfo(string path)
         {

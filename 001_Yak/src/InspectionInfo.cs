@@ -36,17 +36,17 @@ namespace Yak
         public Guid Id { get; internal set; }
         public bool IsGrasshopper2PlugIn { get; set; }
         public List<Guid> ComponentIds { get; set; }
-        public Version RhinoSdkVersion { get; set; }
-        public Version RhinoSdkServiceRelease { get; set; }
-        public Version RhinoCommonVersion { get; set; }
-        public Version GrasshopperVersion { get; set; }
-        public Version Grasshopper2Version { get; set; }
+        public System.Version RhinoSdkVersion { get; set; }
+        public System.Version RhinoSdkServiceRelease { get; set; }
+        public System.Version RhinoCommonVersion { get; set; }
+        public System.Version GrasshopperVersion { get; set; }
+        public System.Version Grasshopper2Version { get; set; }
         /// <summary>
         /// Returns the later of the RhinoCommon and Grasshopper 2 versions, or whichever one is
         /// set. For example, 7.0 and 8.1 give 8.1, and null with 8.1 gives 8.1. The result is null
         /// only when both are null.
         /// </summary>
-        public Version RhinoSdkReferenceVersion
+        public System.Version RhinoSdkReferenceVersion
         {
             get
             {
@@ -64,7 +64,7 @@ namespace Yak
         }
         public bool IsMacRhpBundle { get; set; }
         public string TargetFramework { get; set; }
-        public Version TargetFrameworkVersion { get; set; }
+        public System.Version TargetFrameworkVersion { get; set; }
         public InspectionArchitecture? Architecture { get; set; }
         /// <summary>
         /// While unset or set to null, this reads as an empty fixed-size array, so enumerating

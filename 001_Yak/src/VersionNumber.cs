@@ -23,7 +23,7 @@ namespace Yak
     private string _string;
     private string _normalised;
     private SemanticVersion _semver;
-    private Version _sysver;
+    private System.Version _sysver;
 
     internal VersionNumber()
     {
@@ -77,7 +77,7 @@ namespace Yak
       // still rejects parts that do not fit in an int.
       if (_four.Match(str).Success)
       {
-        if (Version.TryParse(str, out var sysver))
+        if (System.Version.TryParse(str, out var sysver))
         {
           version = FromSystemVersion(sysver);
           return true;
@@ -104,7 +104,7 @@ namespace Yak
       };
     }
 
-    private static VersionNumber FromSystemVersion(Version sysver)
+    private static VersionNumber FromSystemVersion(System.Version sysver)
     {
       return new VersionNumber
       {

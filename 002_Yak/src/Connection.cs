@@ -22,6 +22,14 @@ namespace Yak
 		{
 		}
 
+		public Connection(ProductHeaderValue productInformation, Uri baseAddress, HttpClient client) : this(baseAddress, client)
+		{
+			if (productInformation != null)
+			{
+				UserAgent = Yak.Helpers.UserAgent.FormatUserAgent(productInformation);
+			}
+		}
+
 		public Connection(Uri baseAddress, HttpClient client)
 		{
 			BaseAddress = baseAddress;

@@ -7,6 +7,8 @@ using Yak.Inspectors;
 
 namespace Yak.Helpers
 {
+  using Version = System.Version;
+
   public static class Content
   {
     private static readonly Regex TargetFrameworkFolderRegex = new Regex(@"^net((4\d\d?)|(\d+\.\d+(-\w+((\d+\.)*\d+)?)?))$");

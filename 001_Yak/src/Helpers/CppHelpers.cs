@@ -9,6 +9,8 @@ using Yak.Inspectors;
 
 namespace Yak.Helpers
 {
+  using Version = System.Version;
+
   internal class CppHelpers
   {
     public static InspectionInfo TryGetCppProperties(string filename)

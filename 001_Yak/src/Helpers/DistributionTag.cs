@@ -2,6 +2,8 @@ using System;
 
 namespace Yak.Helpers
 {
+  using Version = System.Version;
+
   public class DistributionTag
   {
     public Yak.Platform.OS Platform { get; set; }

@@ -10,6 +10,8 @@ using Mono.Cecil;
 
 namespace Yak.Inspectors
 {
+  using Version = System.Version;
+
   /// <summary>
   /// Inspects an assembly targeting the RhinoCommon SDK version 7.0 or later, or the C++ SDK.
   /// </summary>
