@@ -78,7 +78,7 @@ namespace Yak
 			{
 				HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Post, uri);
 				MultipartFormDataContent content = new MultipartFormDataContent();
-				content.Add(new StreamContent(stream), "package", filename);
+				content.Add(new StreamContent(stream), "package", Path.GetFileName(filename));
 				req.Content = content;
 				await RunRequest(req).ConfigureAwait(false);
 			}

@@ -35,6 +35,7 @@ namespace Yak.Inspectors
 			}
 
 			// attempt manipulation in managed code if possible
+			AppDomain.CurrentDomain.AssemblyResolve -= GrasshopperAssemblyInfo.CurrentDomain_AssemblyResolve;
 			AppDomain.CurrentDomain.AssemblyResolve += GrasshopperAssemblyInfo.CurrentDomain_AssemblyResolve;
 			try
 			{
@@ -121,11 +122,12 @@ namespace Yak.Inspectors
 		public Manifest TryGetCppProperties()
 		{
 			Manifest manifest = new Manifest();
+			IntPtr librarymodule = IntPtr.Zero;
 
 			try
 			{
 
-				IntPtr librarymodule = UnsafeNativeMethods.LoadLibraryEx(Filename, IntPtr.Zero, UnsafeNativeMethods.DONT_RESOLVE_DLL_REFERENCES);
+				librarymodule = UnsafeNativeMethods.LoadLibraryEx(Filename, IntPtr.Zero, UnsafeNativeMethods.DONT_RESOLVE_DLL_REFERENCES);
 				if (IntPtr.Zero == librarymodule)
 				{
 					return null;
@@ -185,6 +187,11 @@ namespace Yak.Inspectors
 				// unknown exception -- if we're not on windows, throw
 				if (Platform.GetOS() != Platform.OS.Windows)
 					throw new InspectionException("Inspection failed (not .NET and not on Windows)", ex);
+			}
+			finally
+			{
+				if (IntPtr.Zero != librarymodule)
+					UnsafeNativeMethods.FreeLibrary(librarymodule);
 			}
 
 			return manifest;
