@@ -178,6 +178,7 @@ namespace Yak
             var referencedVersion = this.RhinoCommonVersion ?? this.GrasshopperVersion;
             Folders.PreferredRhinoMajor = referencedVersion?.Major;
 
+            AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
             AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
             try
             {

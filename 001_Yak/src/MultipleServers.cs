@@ -61,9 +61,10 @@ namespace Yak
       List<Exception> ex_list = new List<Exception>();
       foreach (Connection connection in connections)
       {
-        // Success here is judged by whether this attempt added an exception, not by null. Example:
-        // the first connection throws (the count goes 0 to 1), and the second returns null without
-        // throwing (the count stays 1), so null is returned.
+        // An attempt that throws, or returns null while other connections remain untried, moves on
+        // to the next connection. Only the last connection's null comes back without an exception.
+        // Example: the first connection throws, and the second, the last, returns null, so null is
+        // returned.
         int failures = ex_list.Count;
         try
         {
@@ -73,7 +74,7 @@ namespace Yak
         {
           ex_list.Add(ex);
         }
-        if (ex_list.Count == failures)
+        if (ex_list.Count == failures && (result != null || connection == connections[connections.Length - 1]))
           return result;
       }
       throw new AggregateException((IEnumerable<Exception>) ex_list);

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 
 namespace Yak
@@ -45,7 +46,7 @@ namespace Yak
       // A lone failure is rethrown as-is rather than wrapped, so a single-source client surfaces
       // the source's own exception type.
       if (ex_list.Count == 1)
-        throw ex_list[0];
+        ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
       throw new AggregateException((IEnumerable<Exception>) ex_list);
     }
 
@@ -75,7 +76,7 @@ namespace Yak
       // three sources where one throws, that exception is rethrown and the merged packages from
       // the other two are discarded.
       if (ex_list.Count == 1)
-        throw ex_list[0];
+        ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
       return ex_list.Count > 1 ? throw new AggregateException((IEnumerable<Exception>) ex_list) : items.ToArray();
     }
 

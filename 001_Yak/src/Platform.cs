@@ -24,9 +24,9 @@ namespace Yak
 
     public static Platform.OS Parse(string str)
     {
-      // ToLower makes the match case-insensitive, using the current culture. A null input gives
+      // ToLowerInvariant makes the match case-insensitive in any culture. A null input gives
       // Other.
-      switch (str?.ToLower())
+      switch (str?.ToLowerInvariant())
       {
         case "win":
         case "windows":

@@ -1,5 +1,5 @@
 /*
- * Win32 interop for loading a native library and looking up its exports by name. It includes
+ * Win32 interop for loading a native library, looking up its exports by name and freeing it. It includes
  * delegate shapes for exports that return an integer or a pointer to a string.
  */
 using System.Runtime.InteropServices;
@@ -23,5 +23,8 @@ namespace Yak
 
     [DllImport("kernel32", EntryPoint = "GetProcAddress")]
     public static extern nint GetProcAddress(nint hModule, string procName);
+
+    [DllImport("kernel32", EntryPoint = "FreeLibrary")]
+    public static extern bool FreeLibrary(nint hModule);
   }
 }

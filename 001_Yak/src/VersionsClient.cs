@@ -49,7 +49,7 @@ namespace Yak
       if (r != null || ex_list.Count < this.Sources.Length)
         return r;
       if (ex_list.Count == 1)
-        throw ex_list[0];
+        ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
       throw new AggregateException((IEnumerable<Exception>) ex_list);
     }
 
@@ -90,7 +90,7 @@ namespace Yak
       if (Enumerable.Any<Version>((IEnumerable<Version>) items) || ex_list.Count < this.Sources.Length)
         return ((IEnumerable<Version>) Enumerable.OrderByDescending<Version, Yak.VersionNumber>((IEnumerable<Version>) items, (Func<Version, Yak.VersionNumber>) (v => v.NumberAsVersionNumber))).ToArray<Version>();
       if (ex_list.Count == 1)
-        throw ex_list[0];
+        ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
       throw new AggregateException((IEnumerable<Exception>) ex_list);
     }
 
@@ -171,7 +171,7 @@ namespace Yak
       if (r != null || ex_list.Count < this.Sources.Length)
         return r;
       if (ex_list.Count == 1)
-        throw ex_list[0];
+        ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
       throw new AggregateException((IEnumerable<Exception>) ex_list);
     }
 

@@ -240,13 +240,13 @@ namespace Yak
                 // Extracting into an empty temporary folder and then copying lets an existing
                 // install of the same version be overwritten; ZipFile's ExtractToDirectory throws
                 // if a target file already exists. The finally block removes the temporary folder
-                // even when the copy fails.
+                // even when the extraction or the copy fails.
                 var tmp = DirectoryHelper.GetTempDirectory();
-                archive.ExtractToDirectory(tmp);
 
                 //laboriously recursively copy to install path overwriting anything there already without fail
                 try
                 {
+                    archive.ExtractToDirectory(tmp);
                     DirectoryHelper.DirectoryCopy(tmp, install_path, true, true, true);
                 }
                 finally

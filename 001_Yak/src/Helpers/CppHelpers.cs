@@ -54,7 +54,14 @@ namespace Yak.Helpers
         if (IntPtr.Zero == dll)
           return null;
 
-        Populate(info, new LoadedLibraryReader(dll));
+        try
+        {
+          Populate(info, new LoadedLibraryReader(dll));
+        }
+        finally
+        {
+          UnsafeNativeMethods.FreeLibrary(dll);
+        }
       }
       catch (DllNotFoundException e)
       {
@@ -62,9 +69,9 @@ namespace Yak.Helpers
           throw new InspectionException("Inspection failed (can't inspect Windows C++ plug-in)", e);
         throw;
       }
-      catch
+      catch (Exception ex)
       {
-        // Ignore everything else.
+        info.Messages = new List<InspectionMessage> { new InspectionMessage(LogLevel.Error, "Could not read " + info.Filename + ": " + ex.Message) };
       }
 
       return info;

@@ -329,8 +329,8 @@ namespace Yak.Helpers
                     // declared size, so any unread trailing fields are skipped.
                     int tp = p;
                     ulong flags = ReadUleb(data, ref tp);
-                    bool weakDef = (flags & 0x08) != 0;
-                    bool reExport = (flags & 0x10) != 0;
+                    bool weakDef = (flags & 0x04) != 0;
+                    bool reExport = (flags & 0x08) != 0;
                     // Weak definitions and re-exports are left out of the table.
                     if (!weakDef && !reExport)
                     {

@@ -102,7 +102,7 @@ namespace Yak.Helpers
       value = null;
       try
       {
-        var rk = Registry.LocalMachine.OpenSubKey(path);
+        using var rk = Registry.LocalMachine.OpenSubKey(path);
         if (rk == null) return false;
         var regobj = rk.GetValue(key);
         if (regobj != null)
@@ -121,7 +121,7 @@ namespace Yak.Helpers
     private static string GetMacOSXVersion()
     {
       string result = "";
-      var p = new Process
+      using var p = new Process
       {
         StartInfo = new ProcessStartInfo
         {

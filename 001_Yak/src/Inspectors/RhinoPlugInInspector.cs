@@ -566,7 +566,7 @@ namespace Yak.Inspectors
         if (stream != null)
           return AssemblyDefinition.ReadAssembly(stream);
         if (path != null)
-          return AssemblyDefinition.ReadAssembly(File.OpenRead(path));
+          return AssemblyDefinition.ReadAssembly(new MemoryStream(File.ReadAllBytes(path)));
         return base.Resolve(name);
       }
     }
