@@ -1,6 +1,6 @@
 /*
- * Win32 interop for loading a native library, looking up its exports by name and freeing it. It includes
- * delegate shapes for exports that return an integer or a pointer to a string.
+ * Win32 interop for loading a native library, looking up its exports by name and freeing it. It
+ * includes delegate shapes for exports that return an integer or a pointer to a string.
  */
 using System.Runtime.InteropServices;
 
