@@ -1,7 +1,0 @@
-namespace Yak
-{
-	public static class Strings
-	{
-		public const string ManifestFilename = "manifest.yml";
-	}
-}
