@@ -25,7 +25,7 @@ namespace Yak
     /// </summary>
     protected void Validate()
     {
-      if (!Enumerable.Any<IPackageRepository>((IEnumerable<IPackageRepository>) this.Sources, (Func<IPackageRepository, bool>) (s => s.IsEnabled)))
+      if (!this.Sources.Any(s => s.IsEnabled))
         throw new InvalidOperationException("No sources are enabled");
     }
 

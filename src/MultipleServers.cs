@@ -17,7 +17,7 @@ namespace Yak
     {
       // obj keeps its value across iterations. A null result moves on to the next connection just
       // as an exception does.
-      T obj = default (T);
+      T obj = default;
       List<Exception> ex_list = new List<Exception>();
       foreach (Connection connection in connections)
       {
@@ -29,15 +29,15 @@ namespace Yak
         {
           ex_list.Add(ex);
         }
-        if ((object) obj != null)
+        if (obj != null)
           return obj;
       }
-      throw new AggregateException((IEnumerable<Exception>) ex_list);
+      throw new AggregateException(ex_list);
     }
 
     internal static async Task<string> GetAsset(Connection[] connections, Uri endpoint)
     {
-      string result = (string) null;
+      string result = null;
       List<Exception> ex_list = new List<Exception>();
       foreach (Connection connection in connections)
       {
@@ -52,12 +52,12 @@ namespace Yak
         if (result != null)
           return result;
       }
-      throw new AggregateException((IEnumerable<Exception>) ex_list);
+      throw new AggregateException(ex_list);
     }
 
     internal static async Task<Stream> GetAsStream(Connection[] connections, Uri endpoint)
     {
-      Stream result = (Stream) null;
+      Stream result = null;
       List<Exception> ex_list = new List<Exception>();
       foreach (Connection connection in connections)
       {
@@ -77,7 +77,7 @@ namespace Yak
         if (ex_list.Count == failures && (result != null || connection == connections[connections.Length - 1]))
           return result;
       }
-      throw new AggregateException((IEnumerable<Exception>) ex_list);
+      throw new AggregateException(ex_list);
     }
   }
 }

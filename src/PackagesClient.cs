@@ -23,7 +23,7 @@ namespace Yak
     {
       Ensure.ArgumentNotNullOrEmptyString(name);
       this.Validate();
-      Package r = (Package) null;
+      Package r = null;
       List<Exception> ex_list = new List<Exception>();
       // A source that returns null without throwing ends the loop, so later sources are never
       // asked. Example: source A throws and source B returns null, so r is null and ex_list holds
@@ -47,7 +47,7 @@ namespace Yak
       // the source's own exception type.
       if (ex_list.Count == 1)
         ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
-      throw new AggregateException((IEnumerable<Exception>) ex_list);
+      throw new AggregateException(ex_list);
     }
 
     public async Task<Package[]> GetAll()
@@ -63,7 +63,7 @@ namespace Yak
           // The first result that leaves the list non-empty seeds it, and later results are merged
           // in. If the first source returns an empty array, the next source seeds instead.
           if (items.Count == 0)
-            ((List<Package>) items).AddRange((IEnumerable<Package>) all);
+            items.AddRange(all);
           else
             PackageExtensions.UnionPackages(items, all);
         }
@@ -77,7 +77,7 @@ namespace Yak
       // the other two are discarded.
       if (ex_list.Count == 1)
         ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
-      return ex_list.Count > 1 ? throw new AggregateException((IEnumerable<Exception>) ex_list) : items.ToArray();
+      return ex_list.Count > 1 ? throw new AggregateException(ex_list) : items.ToArray();
     }
 
     /// <summary>

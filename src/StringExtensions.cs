@@ -11,7 +11,7 @@ namespace Yak
   {
     public static Uri FormatUri(this string pattern, params object[] args)
     {
-      return new Uri(string.Format((IFormatProvider) CultureInfo.InvariantCulture, pattern, args), UriKind.Relative);
+      return new Uri(string.Format(CultureInfo.InvariantCulture, pattern, args), UriKind.Relative);
     }
   }
 }

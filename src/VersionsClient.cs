@@ -29,7 +29,7 @@ namespace Yak
       Ensure.ArgumentNotNullOrEmptyString(name);
       Ensure.ArgumentNotNullOrEmptyString(number);
       this.Validate();
-      Version r = (Version) null;
+      Version r = null;
       List<Exception> ex_list = new List<Exception>();
       foreach (IPackageRepository s in this.Sources)
       {
@@ -50,7 +50,7 @@ namespace Yak
         return r;
       if (ex_list.Count == 1)
         ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
-      throw new AggregateException((IEnumerable<Exception>) ex_list);
+      throw new AggregateException(ex_list);
     }
 
     public async Task<Version[]> GetAll(string name)
@@ -67,14 +67,14 @@ namespace Yak
           // first occurrence of each equal pair, so an earlier source's entry wins on duplicates.
           if (items.Count == 0)
           {
-            List<Version> list = Enumerable.ToList<Version>(await s.GetAllVersions(name).ConfigureAwait(false));
-            items.AddRange((IEnumerable<Version>) list);
+            List<Version> list = (await s.GetAllVersions(name).ConfigureAwait(false)).ToList();
+            items.AddRange(list);
           }
           else
           {
             // Union is deferred. ToList materializes it before items is replaced, so each pass
             // merges into a concrete list.
-            List<Version> list = Enumerable.ToList<Version>((IEnumerable<Version>) ((IEnumerable<Version>) items).Union<Version>((IEnumerable<Version>) await s.GetAllVersions(name).ConfigureAwait(false), (IEqualityComparer<Version>) new VersionComparer()));
+            List<Version> list = items.Union(await s.GetAllVersions(name).ConfigureAwait(false), new VersionComparer()).ToList();
             items = list;
           }
         }
@@ -87,18 +87,18 @@ namespace Yak
       // 3 versions and source B throws, so items holds 3, ex_list has 1 of 2, and the sorted 3 are
       // returned. If every source answers with nothing and at least one didn't throw, an empty
       // array comes back.
-      if (Enumerable.Any<Version>((IEnumerable<Version>) items) || ex_list.Count < this.Sources.Length)
-        return ((IEnumerable<Version>) Enumerable.OrderByDescending<Version, Yak.VersionNumber>((IEnumerable<Version>) items, (Func<Version, Yak.VersionNumber>) (v => v.NumberAsVersionNumber))).ToArray<Version>();
+      if (items.Any() || ex_list.Count < this.Sources.Length)
+        return items.OrderByDescending(v => v.NumberAsVersionNumber).ToArray();
       if (ex_list.Count == 1)
         ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
-      throw new AggregateException((IEnumerable<Exception>) ex_list);
+      throw new AggregateException(ex_list);
     }
 
     public Task<string> Download(string name, string number)
     {
       // new CancellationToken() equals CancellationToken.None. Strict mode comes from the next
       // overload.
-      return this.Download(name, number, (IProgress<float>) null, new CancellationToken());
+      return this.Download(name, number, null, new CancellationToken());
     }
 
     public Task<string> Download(string name, string number, IProgress<float> progress, CancellationToken ct)
@@ -120,7 +120,7 @@ namespace Yak
       Ensure.ArgumentNotNullOrEmptyString(name);
       Ensure.ArgumentNotNullOrEmptyString(number);
       this.Validate();
-      string r = (string) null;
+      string r = null;
       List<Exception> ex_list = new List<Exception>();
       // All attempts share the same ct. A cancellation thrown by one source is caught like any
       // other error, and the loop moves on to the next source with the same token.
@@ -143,7 +143,7 @@ namespace Yak
       // AggregateException after it is reached only with two or more failures.
       if (ex_list.Count == 1)
         ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
-      throw new AggregateException((IEnumerable<Exception>) ex_list);
+      throw new AggregateException(ex_list);
     }
 
     public async Task<Stream> GetIconAsStream(string name, string number)
@@ -151,7 +151,7 @@ namespace Yak
       Ensure.ArgumentNotNullOrEmptyString(name);
       Ensure.ArgumentNotNullOrEmptyString(number);
       this.Validate();
-      Stream r = (Stream) null;
+      Stream r = null;
       List<Exception> ex_list = new List<Exception>();
       foreach (IPackageRepository s in this.Sources)
       {
@@ -172,7 +172,7 @@ namespace Yak
         return r;
       if (ex_list.Count == 1)
         ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
-      throw new AggregateException((IEnumerable<Exception>) ex_list);
+      throw new AggregateException(ex_list);
     }
 
     /// <summary>

@@ -29,7 +29,7 @@ namespace Yak.Helpers
             if (year >= FIRST_GREGORIAN_YEAR && month >= 1 && month <= 12 && date >= 1 && date <= 31)
             {
                 uint[] csum = YearDayCount(year);
-                rc = (uint)(csum[month - 1] + date);
+                rc = csum[month - 1] + date;
                 if (rc > csum[month])
                     rc = 0;
             }
@@ -64,7 +64,7 @@ namespace Yak.Helpers
             if (year >= FIRST_GREGORIAN_YEAR && month >= 1 && month <= 12)
             {
                 uint[] csum = YearDayCount(year);
-                rc = (uint)(csum[month] - csum[month - 1]);
+                rc = csum[month] - csum[month - 1];
             }
             return rc;
         }
@@ -83,9 +83,9 @@ namespace Yak.Helpers
             if (version_number >= min_year * 100000 + 1010
                 && version_number < max_year * 100000)
             {
-                uint date_part = (uint)((version_number / 10) % 100);
-                uint month_part = (uint)((version_number / 1000) % 100);
-                uint year_part = (uint)(version_number / 100000);
+                uint date_part = (version_number / 10) % 100;
+                uint month_part = (version_number / 1000) % 100;
+                uint year_part = version_number / 100000;
                 if (year_part >= min_year && year_part < max_year
                     && month_part >= 1 && month_part <= 12
                     && date_part >= 1 && date_part <= ON_DaysInMonthOfGregorianYear(year_part, month_part))
@@ -95,7 +95,7 @@ namespace Yak.Helpers
                     uint arch_vmajor = (archive_3dm_version >= 50 && 0 == (archive_3dm_version % 10))
                         ? archive_3dm_version / 10
                         : archive_3dm_version;
-                    uint yymmdd_minor = (uint)(version_number % 10);
+                    uint yymmdd_minor = version_number % 10;
                     // One exact value with a final 0 counts as minor 5, and a final 9 up to 2016
                     // stands for the archive major.
                     if (0 == yymmdd_minor && 200612060 == version_number)
@@ -131,7 +131,7 @@ namespace Yak.Helpers
                 {
                     if (day_of_year <= csum[m])
                     {
-                        dom = (uint)(day_of_year - csum[m - 1]);
+                        dom = day_of_year - csum[m - 1];
                         break;
                     }
                 }
@@ -176,7 +176,7 @@ namespace Yak.Helpers
             uint rc;
             // Years outside 2000 to 2099 and invalid dates give time 0; 367 slots per year leave
             // room for a 366th day without overlapping the next year.
-            uint day_of_year = (uint)((year >= 2000 && year < 2100) ? ON_DayOfGregorianYear(year, month, day_of_month) : 0);
+            uint day_of_year = (year >= 2000 && year < 2100) ? ON_DayOfGregorianYear(year, month, day_of_month) : 0;
             if (day_of_year > 0)
             {
                 rc = (year - 2000) * 367 + day_of_year;
@@ -198,7 +198,7 @@ namespace Yak.Helpers
             // Mixed-radix packing: major × 128 + minor, times 65536 plus time, times 4 plus
             // branch, with the high bit set. For example, major 8, minor 0, time 8869 and branch 0
             // give (1024 × 65536 + 8869) × 4 = 268470932, then OR 0x80000000.
-            return ((uint)0x80000000 // 0x80000000 is a mask used to distinguish negative and positive version numbers
+            return (0x80000000 // 0x80000000 is a mask used to distinguish negative and positive version numbers
                 | ((((major_version) * (MINOR_MAX + 1U) + minor_version) * (TIME_MAX + 1U) + time) * (BRANCH_MAX + 1U) + branch));
 
         }
@@ -215,11 +215,11 @@ namespace Yak.Helpers
                 // Digits are peeled from the right: last digit, then day, then month, leaving the
                 // year in a. The value is then re-packed so that the shared path below can split
                 // it.
-                uint major = (uint)(a % 10);
+                uint major = a % 10;
                 a = (a / 10);
-                uint dd = (uint)(a % 100);
+                uint dd = a % 100;
                 a = (a / 100);
-                uint mm = (uint)(a % 100);
+                uint mm = a % 100;
                 a = (a / 100);
 
                 if (0 == major && 200612060 == version_number)
