@@ -52,11 +52,11 @@ namespace Yak
           if (os == Yak.Platform.OS.Windows || os == Platform.OS.Mac && Environment.Version >= new System.Version(8, 0))
           {
               string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-              folder = System.IO.Path.Combine(path, "TelteRa", "Rhinoceros", "packages", "9.0");
+              folder = System.IO.Path.Combine(path, "TelteRa", "Rhinoceros", "packages", _rhino_version);
           }
           else if (os == Platform.OS.Mac)
           {
-            folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Library/Application Support/TelteRa/Rhinoceros/packages/9.0");
+            folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Library/Application Support/TelteRa/Rhinoceros/packages/" + _rhino_version);
           }
           else if (os == Platform.OS.Linux)
           {
@@ -64,7 +64,7 @@ namespace Yak
               // If Personal resolves to nothing, HOME is used instead. If HOME is unset too, path
               // is null and Path.Combine throws ArgumentNullException.
               if (string.IsNullOrEmpty(path)) path = Environment.GetEnvironmentVariable("HOME");
-              folder = System.IO.Path.Combine(path, ".local", "share", "teltera", "rhinoceros", "packages", "9.0");
+              folder = System.IO.Path.Combine(path, ".local", "share", "teltera", "rhinoceros", "packages", _rhino_version);
           }
           else
           {
@@ -98,7 +98,7 @@ namespace Yak
           path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         else
           throw new PlatformNotSupportedException();
-        string str = System.IO.Path.Combine(path, "TelteRa", "Rhinoceros", "packages", "9.0");
+        string str = System.IO.Path.Combine(path, "TelteRa", "Rhinoceros", "packages", _rhino_version);
         try
         {
           if (!Directory.Exists(str))

@@ -188,7 +188,7 @@ namespace Yak
 
             // 1. Unzip .cache.v1.zip to directory
 
-            var cache_zip_path = Path.Combine(Location, ".cache.v1.zip");
+            var cache_zip_path = Path.Combine(Location, Strings.LocalPackageRepoCacheFilename);
             if (File.Exists(cache_zip_path) && Environment.GetEnvironmentVariable("RHINO_YAK_NO_CACHE") != "1")
             {
                 Log?.Invoke(LogLevel.Debug, "Using persistent cache: " + Path.GetFullPath(cache_zip_path));
@@ -203,7 +203,7 @@ namespace Yak
                 {
                     // Read the manifest and build the package
                     Manifest manifest;
-                    var manifest_path = Path.Combine(dir, "manifest.yml");
+                    var manifest_path = Path.Combine(dir, Strings.ManifestFilename);
                     manifest = Manifest.FromFile(manifest_path);
 
                     // Try to get the last write time, could be in a meta.json?
@@ -274,7 +274,7 @@ namespace Yak
                     {
                         using (var zip = System.IO.Compression.ZipFile.OpenRead(filename))
                         {
-                            var manifest_entry = zip.GetEntry("manifest.yml");
+                            var manifest_entry = zip.GetEntry(Strings.ManifestFilename);
                             if (manifest_entry == null)
                                 continue;
                             using (var stream = manifest_entry.Open())
@@ -403,7 +403,7 @@ namespace Yak
                     string meta_path;
                     using (var zip = ZipFile.OpenRead(filename))
                     {
-                        var manifest_entry = zip.GetEntry("manifest.yml");
+                        var manifest_entry = zip.GetEntry(Strings.ManifestFilename);
                         if (manifest_entry == null)
                             continue;
 
@@ -417,7 +417,7 @@ namespace Yak
                         var pkg_dir = Path.Combine(tempPath, pkgname);
                         Directory.CreateDirectory(pkg_dir);
 
-                        var manifest_path = Path.Combine(pkg_dir, "manifest.yml");
+                        var manifest_path = Path.Combine(pkg_dir, Strings.ManifestFilename);
                         manifest_entry.ExtractToFile(manifest_path, overwrite: true);
                         if (log != null) log(LogLevel.Info, manifest_path);
 
@@ -459,7 +459,7 @@ namespace Yak
                 }
             }
 
-            var zippath = Path.Combine(root, ".cache.v1.zip");
+            var zippath = Path.Combine(root, Strings.LocalPackageRepoCacheFilename);
             ZipHelper.CreateFromDirectory(tempPath, zippath, CompressionLevel.Optimal, false, System.Text.Encoding.UTF8, _ => true);
             if (log != null) log(LogLevel.Info, zippath);
 

@@ -208,7 +208,7 @@ namespace Yak
             // before anything is written.
             using (var archive = ZipFile.OpenRead(path))
             {
-                var manifest_entry = archive.GetEntry("manifest.yml");
+                var manifest_entry = archive.GetEntry(Strings.ManifestFilename);
                 if (manifest_entry == null)
                 {
                     throw new FileNotFoundException("No manifest file found in package.");
@@ -471,7 +471,7 @@ namespace Yak
                     if (manifest_lines != null && manifest_lines.Length >= 1)
                     {
                         var local_version_name = manifest_lines[0].Trim();
-                        var local_manifest_path = Path.Combine(candidate, local_version_name, "manifest.yml");
+                        var local_manifest_path = Path.Combine(candidate, local_version_name, Strings.ManifestFilename);
 
                         if (File.Exists(local_manifest_path))
                         {

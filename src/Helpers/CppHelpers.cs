@@ -50,7 +50,7 @@ namespace Yak.Helpers
       // Non-Mac path: load the native entry points via LoadLibrary/GetProcAddress.
       try
       {
-        IntPtr dll = UnsafeNativeMethods.LoadLibraryEx(filename, IntPtr.Zero, 1u);
+        IntPtr dll = UnsafeNativeMethods.LoadLibraryEx(filename, IntPtr.Zero, UnsafeNativeMethods.DONT_RESOLVE_DLL_REFERENCES);
         if (IntPtr.Zero == dll)
           return null;
 

@@ -251,7 +251,7 @@ namespace Yak.Helpers
                         FileSize = _file.ReadUInt64(cmdOffset + 48)
                     });
                 }
-                else if (cmd == 0x02) // LC_SYMTAB
+                else if (cmd == LC_SYMTAB)
                 {
                     if (cmdSize < 24) return false;
                     // These offsets are relative to the slice; _start is added only when the
