@@ -98,16 +98,16 @@ namespace Yak
           path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         else
           throw new PlatformNotSupportedException();
-        string str = System.IO.Path.Combine(path, "TelteRa", "Rhinoceros", "packages", _rhino_version);
+        string folder = System.IO.Path.Combine(path, "TelteRa", "Rhinoceros", "packages", _rhino_version);
         try
         {
-          if (!Directory.Exists(str))
-            System.IO.Directory.CreateDirectory(str);
+          if (!Directory.Exists(folder))
+            System.IO.Directory.CreateDirectory(folder);
         }
         catch
         {
         }
-        return str;
+        return folder;
       }
     }
 
@@ -151,10 +151,10 @@ namespace Yak
           default:
             throw new PlatformNotSupportedException();
         }
-        foreach (string path1 in path_list)
+        foreach (string candidate in path_list)
         {
-          if (System.IO.File.Exists(System.IO.Path.Combine(path1, "RhinoCommon.dll")))
-            return path1;
+          if (System.IO.File.Exists(System.IO.Path.Combine(candidate, "RhinoCommon.dll")))
+            return candidate;
         }
         // When no candidate matches, the result is an empty string rather than an exception.
         return "";
@@ -206,10 +206,10 @@ namespace Yak
           default:
             throw new PlatformNotSupportedException();
         }
-        foreach (string path1 in path_list)
+        foreach (string candidate in path_list)
         {
-          if (System.IO.File.Exists(System.IO.Path.Combine(path1, "Grasshopper.dll")))
-            return path1;
+          if (System.IO.File.Exists(System.IO.Path.Combine(candidate, "Grasshopper.dll")))
+            return candidate;
         }
         return "";
       }

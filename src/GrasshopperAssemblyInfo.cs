@@ -15,7 +15,7 @@ namespace Yak
     class GrasshopperAssemblyInfo
     {
         Type type;
-        object o;
+        object instance;
 
         const string StubType = "Grasshopper.Kernel.GH_AssemblyInfoStub";
 
@@ -75,7 +75,7 @@ namespace Yak
                 // If we can't run this assembly, all bets are off.
                 // Wipe out the loaded type and instance.
                 rv.type = null;
-                rv.o = null;
+                rv.instance = null;
 
                 return rv;
             }
@@ -102,7 +102,7 @@ namespace Yak
             return this.loaded || this.known.Contains(property);
         }
 
-        bool IsValid => type != null && o != null;
+        bool IsValid => type != null && instance != null;
 
         public string Name => name ?? (name = GetProperty<string>(nameof(Name)));
         public string AssemblyName => assembly_name ?? (assembly_name = GetProperty<string>(nameof(AssemblyName)));
@@ -201,7 +201,7 @@ namespace Yak
                 // instantiate the assembly info type itself
                 try
                 {
-                    o = Activator.CreateInstance(type);
+                    instance = Activator.CreateInstance(type);
                 }
                 catch (TargetInvocationException ex)
                 {
@@ -223,11 +223,11 @@ namespace Yak
 
                 if (type != null)
                 {
-                    o = Activator.CreateInstance(type, new object[] { assembly });
+                    instance = Activator.CreateInstance(type, new object[] { assembly });
                 }
             }
 
-            if (this.o == null)
+            if (this.instance == null)
                 return false;
 
             return true;
@@ -253,7 +253,7 @@ namespace Yak
         {
             if (!IsValid)
                 return default;
-            return (T)type.GetProperty(name).GetValue(o);
+            return (T)type.GetProperty(name).GetValue(instance);
         }
 
         internal static GrasshopperAssemblyInfo ReadMetadataOnly(string path, out bool complete)

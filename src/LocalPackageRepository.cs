@@ -215,9 +215,9 @@ namespace Yak
                     {
                         try
                         {
-                            var o = JObject.Parse(File.ReadAllText(meta_path));
-                            last_write_time = (DateTime)o["CreatedAt"];
-                            cache_path = (string)o["Path"];
+                            var meta = JObject.Parse(File.ReadAllText(meta_path));
+                            last_write_time = (DateTime)meta["CreatedAt"];
+                            cache_path = (string)meta["Path"];
                         }
                         catch
                         {
@@ -481,14 +481,14 @@ namespace Yak
             if (folder[folder.Length - 1] != Path.DirectorySeparatorChar)
                 folder += Path.DirectorySeparatorChar;
 
-            var fileUri = Path.GetFullPath(path);
-            if (fileUri.StartsWith(folder, StringComparison.Ordinal))
+            var fullPath = Path.GetFullPath(path);
+            if (fullPath.StartsWith(folder, StringComparison.Ordinal))
             {
-                var relativePath = fileUri.Substring(folder.Length);
+                var relativePath = fullPath.Substring(folder.Length);
                 return relativePath.Replace('\\', '/');
             }
 
-            return fileUri.Replace('\\', '/');
+            return fullPath.Replace('\\', '/');
         }
 
         /// <summary>

@@ -85,9 +85,9 @@ namespace Yak.Inspectors
               }
               if (type == PlugInDescriptionType.AuthorName)
               {
-                var description = (string)desc.ConstructorArguments[1].Value;
-                if (!string.IsNullOrWhiteSpace(description))
-                  info.Authors = new List<string>() { description };
+                var authorName = (string)desc.ConstructorArguments[1].Value;
+                if (!string.IsNullOrWhiteSpace(authorName))
+                  info.Authors = new List<string>() { authorName };
               }
             }
           }
@@ -163,19 +163,19 @@ namespace Yak.Inspectors
 
       var messages = new List<InspectionMessage>();
       var filename = Path.GetFileName(inspector.Filename);
-      var packageVersion = Path.GetFileName(Path.GetDirectoryName(inspector.Filename));
+      var folderName = Path.GetFileName(Path.GetDirectoryName(inspector.Filename));
 
-      var armArchitecture = packageVersion.IndexOf("-windows", StringComparison.OrdinalIgnoreCase) != -1
+      var windowsTarget = folderName.IndexOf("-windows", StringComparison.OrdinalIgnoreCase) != -1
         || (GetCustomAttributeValue(asm, "System.Runtime.Versioning.TargetPlatformAttribute")
           ?.StartsWith("windows", StringComparison.OrdinalIgnoreCase) ?? false);
 
       var architecture = info.Architecture;
-      if (armArchitecture)
+      if (windowsTarget)
       {
         if (architecture != InspectionArchitecture.AnyCPU && architecture != InspectionArchitecture.X64)
         {
           messages.Add(new InspectionMessage(LogLevel.Warn,
-            $@"Assembly {Path.Combine(packageVersion, filename)} has an architecture " +
+            $@"Assembly {Path.Combine(folderName, filename)} has an architecture " +
             $@"of {architecture} but should be AnyCPU (or Amd64)"));
         }
       }
@@ -184,7 +184,7 @@ namespace Yak.Inspectors
         if (info.RhinoSdkReferenceVersion?.Major > 7)
         {
           messages.Add(new InspectionMessage(LogLevel.Warn,
-            $@"Assembly {Path.Combine(packageVersion, filename)} has an architecture " +
+            $@"Assembly {Path.Combine(folderName, filename)} has an architecture " +
             $@"of {architecture} but should be AnyCPU"));
         }
       }
