@@ -171,10 +171,8 @@ namespace Yak
             var dist = version.Distributions.FirstOrDefault(d => d.IsCompatible(strict));
             if (dist == null) throw new NoCompatibleDistributionException(version);
 
-            string url, path;
-            url = dist.Url;
-            path = System.IO.Path.GetTempFileName();
-            File.Copy(url, path, overwrite: true);
+            string path = System.IO.Path.GetTempFileName();
+            File.Copy(dist.Url, path, overwrite: true);
 
             return path;
         }
@@ -338,9 +336,7 @@ namespace Yak
 
             foreach (var version in versions.Values)
             {
-                var d = version.Distributions;
-                d.Sort(); // highest platform support first
-                version.Distributions = d;
+                version.Distributions.Sort(); // highest platform support first
 
                 var ordered = version.Distributions.OrderBy(x => x.CreatedAt);
                 version.CreatedAt = ordered.First().CreatedAt;

@@ -67,15 +67,13 @@ namespace Yak
           // first occurrence of each equal pair, so an earlier source's entry wins on duplicates.
           if (items.Count == 0)
           {
-            List<Version> list = (await s.GetAllVersions(name).ConfigureAwait(false)).ToList();
-            items.AddRange(list);
+            items.AddRange(await s.GetAllVersions(name).ConfigureAwait(false));
           }
           else
           {
             // Union is deferred. ToList materializes it before items is replaced, so each pass
             // merges into a concrete list.
-            List<Version> list = items.Union(await s.GetAllVersions(name).ConfigureAwait(false), new VersionComparer()).ToList();
-            items = list;
+            items = items.Union(await s.GetAllVersions(name).ConfigureAwait(false), new VersionComparer()).ToList();
           }
         }
         catch (Exception ex)

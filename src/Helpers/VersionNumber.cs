@@ -12,7 +12,7 @@ namespace Yak.Helpers
 		{
 			try
 			{
-				var v3 = new SemanticVersioning.Version(version_string);
+				new SemanticVersioning.Version(version_string);
 			}
 			catch (ArgumentException)
 			{

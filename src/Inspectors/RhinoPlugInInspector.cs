@@ -80,8 +80,7 @@ namespace Yak.Inspectors
               var type = (PlugInDescriptionType)desc.ConstructorArguments[0].Value;
               if (type == PlugInDescriptionType.WebAddress)
               {
-                var webAddress = (string)desc.ConstructorArguments[1].Value;
-                info.Url = webAddress;
+                info.Url = (string)desc.ConstructorArguments[1].Value;
               }
               if (type == PlugInDescriptionType.AuthorName)
               {
@@ -144,8 +143,7 @@ namespace Yak.Inspectors
       {
         AssemblyResolver = resolver
       };
-      var asm = AssemblyDefinition.ReadAssembly(path, readParams);
-      return asm;
+      return AssemblyDefinition.ReadAssembly(path, readParams);
     }
 
     /// <summary>
