@@ -15,6 +15,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
+using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using YamlDotNet.Core;
 
@@ -123,7 +124,7 @@ namespace Yak
                 }
             }
             if (ex_list.Count == 1) {
-                    throw(ex_list[0]);
+                    ExceptionDispatchInfo.Capture(ex_list[0]).Throw();
             }
             if (ex_list.Count > 1) {
                     throw(new AggregateException(ex_list));
